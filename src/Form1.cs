@@ -127,8 +127,11 @@ namespace uncropped
             oBook.Close(true);
             excel.Workbooks.Close();
             excel.Quit();
-            Marshal.ReleaseComObject(oBook);
-            Marshal.ReleaseComObject(excel);
+            if (Marshal.IsComObject(excel))
+            {
+                Marshal.ReleaseComObject(oBook);
+                Marshal.ReleaseComObject(excel);
+            }
             printLog("process finished");
 
             Directory.Delete(tempDir, true);
