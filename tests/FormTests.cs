@@ -120,8 +120,9 @@ public class FormTests : IDisposable
         Office("good.docx", new Size(400, 200));
         Add("bad.docx", "good.docx");
         Click("bttnExtract");
-        Assert.Contains(Log(), line => line.EndsWith("bad.docx processing failed"));
-        Assert.Contains(Log(), line => line.EndsWith("good.docx succesfully processed"));
+        var log = Log();
+        Assert.Contains(log, line => line.EndsWith("bad.docx processing failed"));
+        Assert.Contains(log, line => line.EndsWith("good.docx succesfully processed"));
         Assert.Equal(new[] { "528x264" }, PictureSizes());
     }
 
