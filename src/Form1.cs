@@ -31,7 +31,7 @@ namespace uncropped
         private IContainer components;
 
         private string[] exts = { "jpg", "jpeg", "png", "bmp", "gif", "wmf" };
-        private HashSet<string> hashSet = new HashSet<string>();
+        private HashSet<string> selectedFiles = new HashSet<string>();
 
         public Form1()
         {
@@ -79,8 +79,8 @@ namespace uncropped
                     {
                         printLog("Directory '" + Path.GetFileName(path) + "' already exists");
                     }
-                    var emfFiles = FilterFiles(path).ToList();
-                    foreach (var file in emfFiles)
+                    var imageFiles = FilterFiles(path).ToList();
+                    foreach (var file in imageFiles)
                     {
                         float scale;
                         float maxWidth = 528;
@@ -162,9 +162,9 @@ namespace uncropped
             if (this.openFileDialog1.ShowDialog() == DialogResult.OK)
             {
                 foreach (String file in openFileDialog1.FileNames)
-                    hashSet.Add(file);
+                    selectedFiles.Add(file);
                 listBox1.Items.Clear();
-                foreach (var item in hashSet)
+                foreach (var item in selectedFiles)
                     listBox1.Items.Add(item);
                 listBox1.TopIndex = listBox1.Items.Count - 1;
             }
@@ -178,7 +178,7 @@ namespace uncropped
         private void bttnClear_Click(object sender, EventArgs e)
         {
             listBox1.Items.Clear();
-            hashSet.Clear();
+            selectedFiles.Clear();
         }
 
         private void linkLabel1_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
